@@ -121,7 +121,7 @@ namespace GitHubBackupManager.Tests
         {
             StringBuilder output = Launch(ExePath, "-m");
 
-            Assert.True(WaitFor(() => output.ToString().Contains("GitHub Backup Manager manager console started.")));
+            Assert.True(WaitFor(() => { lock (output) { return output.ToString().Contains("GitHub Backup Manager manager console started."); } }));
             Assert.Null(Health(4242));
         }
 
