@@ -141,6 +141,7 @@ namespace GitHubBackupManager.Tests
         }
 
         // Runs the exe under Mono and waits for it; what it and its children print is gathered as it comes.
+        // The Process is not disposed: that would close the pipe that children ending after it still write to.
         private StringBuilder Launch(string exe, params string[] args)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono");
@@ -153,13 +154,11 @@ namespace GitHubBackupManager.Tests
             psi.Environment["PATH"] = Path.Combine(RepoDir, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.RedirectStandardOutput = true;
             StringBuilder output = new StringBuilder();
-            using (Process p = Process.Start(psi))
-            {
-                p.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
-                p.BeginOutputReadLine();
-                Assert.True(p.WaitForExit(60000));
-                Assert.Equal(0, p.ExitCode);
-            }
+            Process p = Process.Start(psi);
+            p.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
+            p.BeginOutputReadLine();
+            Assert.True(p.WaitForExit(60000));
+            Assert.Equal(0, p.ExitCode);
             return output;
         }
 
