@@ -112,7 +112,13 @@ namespace GitHubBackupManager.Tests
             Launch(ExePath, "/STOP");
             Assert.Null(Health(4242));
 
-            Launch(ExePath, "--stop");
+            using (Process other = Process.Start("sleep", "60"))
+            {
+                File.WriteAllText(Path.Combine(engineDir, ".server.pid"), string.Format("{{\"pid\":{0}}}", other.Id));
+                Launch(ExePath, "--stop");
+                Assert.False(other.HasExited);
+                other.Kill();
+            }
             Assert.False(File.Exists(Path.Combine(dataDir, "GitHubBackupManager", "LOGS", "launcher_crash.log")));
         }
 

@@ -514,7 +514,7 @@ namespace GitHubBackupManager
                         if (int.TryParse(val, out pid))
                         {
                             Process p = Process.GetProcessById(pid);
-                            if (p != null && !p.HasExited)
+                            if (p != null && !p.HasExited && p.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
                             {
                                 p.Kill();
                             }
@@ -539,7 +539,7 @@ namespace GitHubBackupManager
                         if (int.TryParse(val, out pid))
                         {
                             Process p = Process.GetProcessById(pid);
-                            if (p != null && !p.HasExited)
+                            if (p != null && !p.HasExited && p.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
                             {
                                 p.Kill();
                             }
