@@ -550,7 +550,7 @@ namespace GitHubBackupManager
             catch { }
         }
 
-                private static void LaunchDedicatedAppWindow(int port)
+        private static void LaunchDedicatedAppWindow(int port)
         {
             string appUrl = string.Format("http://127.0.0.1:{0}/launcher_shell.html", port);
             string browser = FindChromiumBrowser();
