@@ -555,11 +555,11 @@ namespace GitHubBackupManager
             string appUrl = string.Format("http://127.0.0.1:{0}/launcher_shell.html", port);
             string browser = FindChromiumBrowser();
 
-            Rectangle workingArea = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
+            Rectangle workingArea = Screen.PrimaryScreen.WorkingArea;
             int wWidth = workingArea.Width;
             int wHeight = workingArea.Height;
             int wLeft = workingArea.Left;
-            int wTop = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Top;
+            int wTop = workingArea.Top;
 
             int xSize = (int)(wWidth * 0.9);
             int ySize = (int)(wHeight * 0.9);
